@@ -50,4 +50,28 @@ public static partial class FullReset
             DeleteTree(root, failed);
         return failed;
     }
+
+    /// <summary>
+    /// Deletes the folder and everything in it, read-only files too; a path that cannot be deleted goes to
+    /// failed. A linked folder is unlinked, never emptied.
+    /// </summary>
+    private static void DeleteTree(string path, List<string> failed)
+    {
+        var dir = new DirectoryInfo(path);
+        try
+        {
+            if (!dir.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            {
+                foreach (FileSystemInfo entry in dir.EnumerateFileSystemInfos())
+                {
+                    if (entry is DirectoryInfo) { DeleteTree(entry.FullName, failed); continue; }
+                    try { entry.Attributes = FileAttributes.Normal; entry.Delete(); }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException) { failed.Add(entry.FullName); }
+                }
+                dir.Attributes = FileAttributes.Normal;
+            }
+            dir.Delete();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { failed.Add(path); }
+    }
 }

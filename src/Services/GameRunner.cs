@@ -53,14 +53,14 @@ public sealed class GameRunner
         return await launcher.BuildProcessAsync(version, option);
     }
 
-    public async Task<string> InstallAsync(MrIndex pack, IProgress<Progress> progress, CancellationToken ct)
+    public async Task<string> InstallAsync(MrIndex pack, IProgress<Progress> progress, CancellationToken ct = default)
     {
         string mcVersion = pack.Dependencies.GetValueOrDefault("minecraft")
             ?? throw new InvalidDataException("В сборке не указана версия Minecraft");
         string neoForgeVersion = pack.Dependencies.GetValueOrDefault("neoforge")
             ?? throw new InvalidDataException("Сборка не на NeoForge");
 
-        var fileProgress = new Progress<InstallerProgressChangedEventArgs>(e =>
+        IProgress<InstallerProgressChangedEventArgs> fileProgress = new Progress<InstallerProgressChangedEventArgs>(e =>
             progress.Report(new Progress("Minecraft: " + e.Name,
                 e.TotalTasks == 0 ? 0 : (double)e.ProgressedTasks / e.TotalTasks)));
         // A new handler is added on every call and is never removed, so repeated installs on one
@@ -103,6 +103,23 @@ public sealed class GameRunner
         await launcher.InstallAsync(version, ct);
         Log.Write("Game files OK");
         return version;
+    }
+
+    /// <summary>Игра из этой папки уже запущена: процесс java или javaw, чей исполняемый файл лежит в Paths.GameDir.</summary>
+    public static bool IsGameRunning()
+    {
+        string root = Path.GetFullPath(Paths.GameDir) + Path.DirectorySeparatorChar;
+        foreach (Process process in Process.GetProcessesByName("java").Concat(Process.GetProcessesByName("javaw")))
+            using (process)
+            {
+                try
+                {
+                    if (process.MainModule?.FileName.StartsWith(root, StringComparison.OrdinalIgnoreCase) == true) return true;
+                }
+                // The process ended meanwhile or belongs to another user.
+                catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException) { }
+            }
+        return false;
     }
 
     /// <summary>Извлекает встроенный authlib-injector.jar в папку состояния лаунчера.</summary>

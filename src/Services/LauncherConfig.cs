@@ -9,6 +9,30 @@ public sealed class LauncherConfig
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
 
+    private static string FilePath => Path.Combine(Paths.StateDir, "launcher.json");
+
+    /// <summary>
+    /// Читает launcher.json; без файла записывает туда настройки по умолчанию, чтобы их было видно и можно было
+    /// править; нечитаемый файл даёт настройки по умолчанию.
+    /// </summary>
+    public static LauncherConfig Load()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(FilePath), Json) ?? new();
+            var config = new LauncherConfig();
+            Directory.CreateDirectory(Paths.StateDir);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(config, Json));
+            return config;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            Log.Error("launcher.json", e);
+            return new();
+        }
+    }
+
 
     /// <summary>"host[:port]" адрес сервера сборки; по умолчанию порт 25565.</summary>
     public string Server { get; set; } = "modpack.example:25565";

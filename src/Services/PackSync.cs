@@ -52,10 +52,64 @@ public sealed partial class PackSync(HttpClient http)
     private sealed record MrVersionFile(string Url, bool Primary);
 
     /// <summary>
+    /// Скачивает .mrpack: свежую версию проекта на Modrinth (основной файл, иначе первый), а без проекта — PackUrl.
+    /// Без сети отдаёт сохранённую копию.
+    /// </summary>
+    public async Task<byte[]> FetchAsync(LauncherConfig config, CancellationToken ct = default)
+    {
+        try
+        {
+            string url = config.PackUrl;
+            if (!string.IsNullOrEmpty(config.ModrinthProject))
+            {
+                var versions = await http.GetFromJsonAsyncSafe<List<MrVersion>>(
+                    $"https://api.modrinth.com/v2/project/{Uri.EscapeDataString(config.ModrinthProject)}/version", ct);
+                var files = versions?.FirstOrDefault()?.Files;
+                url = (files?.FirstOrDefault(f => f.Primary) ?? files?.FirstOrDefault()
+                    ?? throw new InvalidDataException("На Modrinth нет файлов сборки")).Url;
+            }
+            byte[] pack = await http.GetByteArrayAsync(url, ct);
+            Directory.CreateDirectory(Paths.StateDir);
+            await File.WriteAllBytesAsync(CachedPack + ".tmp", pack, ct);
+            File.Move(CachedPack + ".tmp", CachedPack, overwrite: true);
+            UsedOfflinePack = false;
+            return pack;
+        }
+        catch (Exception e) when ((e is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested
+            && File.Exists(CachedPack))
+        {
+            Log.Error("pack download, using the cached pack", e);
+            UsedOfflinePack = true;
+            return await File.ReadAllBytesAsync(CachedPack, ct);
+        }
+    }
+
+    /// <summary>
+    /// Удаляет из mods/ старые копии управляемых jar'ов: то же имя без версии (JarStem), что у jar'а сборки,
+    /// но сам файл ни в сборке, ни в индексе — иначе мод загрузился бы дважды.
+    /// </summary>
+    static void RemoveStaleBundled(IEnumerable<string> bundled, ISet<string> wanted)
+    {
+        var stems = bundled.Select(b => JarStem.Match(Path.GetFileName(b)))
+            .Where(m => m.Success).Select(m => m.Groups["stem"].Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        string mods = Path.Combine(Paths.GameDir, "mods");
+        if (stems.Count == 0 || !Directory.Exists(mods)) return;
+        foreach (string jar in Directory.EnumerateFiles(mods, "*.jar"))
+        {
+            string rel = "mods/" + Path.GetFileName(jar);
+            var match = JarStem.Match(Path.GetFileName(jar));
+            if (bundled.Contains(rel) || wanted.Contains(rel) || !match.Success || !stems.Contains(match.Groups["stem"].Value))
+                continue;
+            File.Delete(jar);
+            Log.Write("Removed stale copy of a bundled mod: " + rel);
+        }
+    }
+
+    /// <summary>
     /// Сводит синхронизированные jar'ы к снимку .mrpack ровно:
     /// докачивает недостающее с проверкой sha1, обновляет изменённое, удаляет всё лишнее.
     /// </summary>
-    public async Task<MrIndex> SyncAsync(byte[] pack, IProgress<Progress> progress, CancellationToken ct)
+    public async Task<MrIndex> SyncAsync(byte[] pack, IProgress<Progress> progress, CancellationToken ct = default)
     {
         using var zip = new ZipArchive(new MemoryStream(pack), ZipArchiveMode.Read);
         var indexEntry = zip.GetEntry("modrinth.index.json") ?? throw new InvalidDataException("Повреждённая сборка");

@@ -20,6 +20,21 @@ public static class Signature
         Encoding.UTF8.GetBytes($"beldemex-update\n{version}\n{sha256.ToLowerInvariant()}");
 
     /// <summary>
+    /// Checks a base64 signature as Sign makes it against a base64 SubjectPublicKeyInfo key; any malformed input
+    /// gives false.
+    /// </summary>
+    public static bool Verify(byte[] data, string signature, string publicKey = PublicKey)
+    {
+        try
+        {
+            using var ec = ECDsa.Create();
+            ec.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+            return ec.VerifyData(data, Convert.FromBase64String(signature), HashAlgorithmName.SHA256);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException) { return false; }
+    }
+
+    /// <summary>
     /// Expects a PKCS#8 P-256 private key; the signature is ECDSA over SHA-256, base64 encoded.
     /// </summary>
     public static string Sign(byte[] data, byte[] pkcs8PrivateKey)

@@ -56,6 +56,13 @@ public sealed class UserSettings
 
     static string FilePath => Path.Combine(Paths.StateDir, "settings.json");
 
+    /// <summary>Reads settings.json; a missing or unreadable file gives new settings.</summary>
+    public static UserSettings Load()
+    {
+        try { return JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(FilePath)) ?? new(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new(); }
+    }
+
     public void Save()
     {
         Directory.CreateDirectory(Paths.StateDir);
