@@ -136,9 +136,10 @@ public partial class MainWindow : Window
     {
         if (settings.AccessToken is not { } token || settings.Username is not { } name || settings.Uuid is not { } uuid)
             return null;
+        var stored = new ElySession(token, settings.ClientToken, uuid, name);
         try
         {
-            if (await auth.ValidateAsync(token, closing.Token)) return new(token, settings.ClientToken, uuid, name);
+            if (await auth.ValidateAsync(token, closing.Token)) return stored;
             ElySession? fresh = await auth.RefreshAsync(token, settings.ClientToken, closing.Token);
             if (fresh is not null) Store(fresh);
             else
@@ -152,7 +153,7 @@ public partial class MainWindow : Window
         catch (HttpRequestException ex)
         {
             Log.Error("session check", ex);
-            return new(token, settings.ClientToken, uuid, name);
+            return stored;
         }
     }
 

@@ -90,15 +90,15 @@ public sealed partial class PackSync(HttpClient http)
     /// </summary>
     static void RemoveStaleBundled(IEnumerable<string> bundled, ISet<string> wanted)
     {
-        var stems = bundled.Select(b => JarStem.Match(Path.GetFileName(b)))
-            .Where(m => m.Success).Select(m => m.Groups["stem"].Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        static string? Stem(string path) =>
+            JarStem.Match(Path.GetFileName(path)) is { Success: true } m ? m.Groups["stem"].Value : null;
+        var stems = bundled.Select(Stem).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         string mods = Path.Combine(Paths.GameDir, "mods");
         if (stems.Count == 0 || !Directory.Exists(mods)) return;
         foreach (string jar in Directory.EnumerateFiles(mods, "*.jar"))
         {
             string rel = "mods/" + Path.GetFileName(jar);
-            var match = JarStem.Match(Path.GetFileName(jar));
-            if (bundled.Contains(rel) || wanted.Contains(rel) || !match.Success || !stems.Contains(match.Groups["stem"].Value))
+            if (bundled.Contains(rel) || wanted.Contains(rel) || Stem(jar) is not { } stem || !stems.Contains(stem))
                 continue;
             File.Delete(jar);
             Log.Write("Removed stale copy of a bundled mod: " + rel);
