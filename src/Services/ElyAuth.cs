@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace BeldeMex.Services;
@@ -67,8 +68,10 @@ public sealed class ElyAuth(HttpClient http)
         if (!resp.IsSuccessStatusCode)
         {
             // The error body is read as JSON before the message is chosen; if it has no
-            // errorMessage, the HTTP status becomes the message.
-            ErrorDto? err = await resp.Content.ReadFromJsonAsync<ErrorDto>();
+            // errorMessage or is not JSON at all, the HTTP status becomes the message.
+            ErrorDto? err;
+            try { err = await resp.Content.ReadFromJsonAsync<ErrorDto>(); }
+            catch (JsonException) { err = null; }
             string msg = err?.ErrorMessage ?? $"HTTP {resp.StatusCode}";
             // The service reports a missing two-factor code only through the message text, so
             // matching it is what sets NeedsTotp and lets the caller ask for a code and retry.

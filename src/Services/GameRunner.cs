@@ -16,6 +16,7 @@ public sealed class GameRunner
     private readonly NeoForgeMirror mirror;
     private readonly MinecraftLauncher launcher;
     private readonly string gameDirectory;
+    private EventHandler<InstallerProgressChangedEventArgs>? fileHandler;
 
     public GameRunner() : this(Paths.GameDir) { }
 
@@ -63,9 +64,11 @@ public sealed class GameRunner
         IProgress<InstallerProgressChangedEventArgs> fileProgress = new Progress<InstallerProgressChangedEventArgs>(e =>
             progress.Report(new Progress("Minecraft: " + e.Name,
                 e.TotalTasks == 0 ? 0 : (double)e.ProgressedTasks / e.TotalTasks)));
-        // A new handler is added on every call and is never removed, so repeated installs on one
-        // GameRunner report progress more than once.
-        launcher.FileProgressChanged += (_, e) => fileProgress.Report(e);
+        // The previous call's handler is removed, so repeated installs on one GameRunner report
+        // progress once, to this call's sink.
+        launcher.FileProgressChanged -= fileHandler;
+        fileHandler = (_, e) => fileProgress.Report(e);
+        launcher.FileProgressChanged += fileHandler;
 
         // The mirror is set up for this NeoForge version before any download, since the launcher's
         // HttpClient sends its requests through it.

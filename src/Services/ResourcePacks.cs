@@ -214,9 +214,9 @@ public static class ResourcePacks
             if (generated.TryGetValue(derived.Pack, out var previous) && previous.SourceHash == derived.Sha512 && File.Exists(output) && HashFile(output, false) == previous.OutputHash)
                 continue;
             var source = Path.Combine(Paths.GameDir, derived.Source.Replace('/', Path.DirectorySeparatorChar));
-            // The source must match the policy's SHA-512 exactly. A mismatch throws out of Apply
-            // before options.txt is touched.
-            if (!File.Exists(source) || HashFile(source, true) != derived.Sha512)
+            // The source must match the policy's SHA-512, in either case of hex. A mismatch throws
+            // out of Apply before options.txt is touched.
+            if (!File.Exists(source) || !HashFile(source, true).Equals(derived.Sha512, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Original resource pack hash mismatch");
             var edits = derived.Entries.ToDictionary(e => e.Entry, StringComparer.Ordinal);
             var applied = new HashSet<string>();

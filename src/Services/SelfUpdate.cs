@@ -85,6 +85,8 @@ public static class SelfUpdate
                     throw new InvalidDataException("Update is not signed by BeldeMex");
             }
 
+            // A new file is created without the execute bit off Windows; it takes the running one's mode.
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tmp, File.GetUnixFileMode(exe));
             // Only one backup is kept; a leftover from the previous update is dropped first.
             if (File.Exists(old)) File.Delete(old);
             File.Move(exe, old); // the target can be replaced while we still run — we move, not overwrite

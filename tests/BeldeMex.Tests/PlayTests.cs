@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using BeldeMex.Services;
@@ -97,11 +98,18 @@ public class PlayTests
     {
         Game.Fresh();
         Game.Write("resourcepacks/Old.zip", "old");
-        Game.Write("resourcepacks/Managed.zip", "managed");
         string oldHash = Convert.ToHexString(SHA512.HashData("old"u8));
+        // Managed.zip is derived from a source pack whose hash the policy gives in uppercase.
+        var source = new MemoryStream();
+        using (var zip = new ZipArchive(source, ZipArchiveMode.Create))
+        using (var lang = new StreamWriter(zip.CreateEntry("assets/x/lang/en_us.json").Open())) lang.Write("""{"a":"b"}""");
+        Game.Write("config/beldemex/resourcepack-sources/Base.zip", "");
+        File.WriteAllBytes(Game.File("config/beldemex/resourcepack-sources/Base.zip"), source.ToArray());
         Game.Write("config/beldemex/resourcepacks-policy.json", $$"""
             {"revision":"r1","order":["file/Managed.zip","file/Missing.zip"],"retired":[{"pack":"file/Old.zip","sha512":"{{oldHash}}"}],
-             "disablePotato":[],"disableLow":[],"derivedPacks":[]}
+             "disablePotato":[],"disableLow":[],"derivedPacks":[{"source":"config/beldemex/resourcepack-sources/Base.zip",
+             "sha512":"{{Convert.ToHexString(SHA512.HashData(source.ToArray()))}}","pack":"file/Managed.zip","entries":[{"entry":"assets/x/lang/en_us.json",
+             "sha256":"{{Convert.ToHexString(SHA256.HashData("""{"a":"b"}"""u8))}}","patches":[{"offset":6,"remove":1,"insertBase64":"Yw=="}]}]}]}
             """);
         Game.Write("options.txt", "resourcePacks:[\"file/Mine.zip\",\"file/Old.zip\",\"vanilla\"]\nincompatibleResourcePacks:[\"file/Old.zip\",\"file/Mine.zip\"]\n");
 
@@ -111,6 +119,8 @@ public class PlayTests
             File.ReadAllLines(Game.File("options.txt")));
         Assert.False(File.Exists(Game.File("resourcepacks/Old.zip")));
         Assert.True(File.Exists(Path.Combine(Paths.StateDir, "resourcepack-backups", "r1", "Old.zip")));
+        using var managed = ZipFile.OpenRead(Game.File("resourcepacks/Managed.zip"));
+        Assert.Equal("""{"a":"c"}""", new StreamReader(managed.GetEntry("assets/x/lang/en_us.json")!.Open()).ReadToEnd());
     }
 
     [Fact]
