@@ -103,12 +103,13 @@ public class PlayTests
         var source = new MemoryStream();
         using (var zip = new ZipArchive(source, ZipArchiveMode.Create))
         using (var lang = new StreamWriter(zip.CreateEntry("assets/x/lang/en_us.json").Open())) lang.Write("""{"a":"b"}""");
-        Game.Write("config/beldemex/resourcepack-sources/Base.zip", "");
-        File.WriteAllBytes(Game.File("config/beldemex/resourcepack-sources/Base.zip"), source.ToArray());
+        byte[] baseZip = source.ToArray();
+        Directory.CreateDirectory(Game.File("config/beldemex/resourcepack-sources"));
+        File.WriteAllBytes(Game.File("config/beldemex/resourcepack-sources/Base.zip"), baseZip);
         Game.Write("config/beldemex/resourcepacks-policy.json", $$"""
             {"revision":"r1","order":["file/Managed.zip","file/Missing.zip"],"retired":[{"pack":"file/Old.zip","sha512":"{{oldHash}}"}],
              "disablePotato":[],"disableLow":[],"derivedPacks":[{"source":"config/beldemex/resourcepack-sources/Base.zip",
-             "sha512":"{{Convert.ToHexString(SHA512.HashData(source.ToArray()))}}","pack":"file/Managed.zip","entries":[{"entry":"assets/x/lang/en_us.json",
+             "sha512":"{{Convert.ToHexString(SHA512.HashData(baseZip))}}","pack":"file/Managed.zip","entries":[{"entry":"assets/x/lang/en_us.json",
              "sha256":"{{Convert.ToHexString(SHA256.HashData("""{"a":"b"}"""u8))}}","patches":[{"offset":6,"remove":1,"insertBase64":"Yw=="}]}]}]}
             """);
         Game.Write("options.txt", "resourcePacks:[\"file/Mine.zip\",\"file/Old.zip\",\"vanilla\"]\nincompatibleResourcePacks:[\"file/Old.zip\",\"file/Mine.zip\"]\n");
