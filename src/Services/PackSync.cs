@@ -177,11 +177,11 @@ public sealed partial class PackSync(HttpClient http)
             var file = SafePath(path);
             if (File.Exists(file))
             {
-                var exposed = path.StartsWith("resourcepacks/", StringComparison.OrdinalIgnoreCase);
+                var resourcePack = path.StartsWith("resourcepacks/", StringComparison.OrdinalIgnoreCase);
                 // Retired resource packs whose hash differs from the recorded one were edited by
                 // the user, so they are kept and only dropped from state.
-                var modifiedExpose = exposed && await Sha1Async(file, ct) != state.Files[path].Sha1;
-                if (!modifiedExpose) File.Delete(file); else Log.Write("Preserved modified retired resource pack: " + path);
+                var modifiedPack = resourcePack && await Sha1Async(file, ct) != state.Files[path].Sha1;
+                if (!modifiedPack) File.Delete(file); else Log.Write("Preserved modified retired resource pack: " + path);
             }
             state.Files.Remove(path);
         }
@@ -209,12 +209,12 @@ public sealed partial class PackSync(HttpClient http)
                     managedMods[rel] = await Sha1Async(path, ct);
             }
             // Jar'ы прошлой версии сборки, которых больше нет, удаляем, если пользователь их не менял.
-            foreach (var (stem, sha) in state.BundledMods)
+            foreach (var (jar, sha) in state.BundledMods)
             {
                 // A jar still bundled in the new overrides or now downloaded through the index is
                 // not deleted here.
-                if (managedMods.ContainsKey(stem) || wanted.Contains(stem)) continue;
-                var bundled = SafePath(stem);
+                if (managedMods.ContainsKey(jar) || wanted.Contains(jar)) continue;
+                var bundled = SafePath(jar);
                 // Deleted only if the hash still equals what was extracted, so a jar the user
                 // replaced is kept.
                 if (File.Exists(bundled) && await Sha1Async(bundled, ct) == sha) File.Delete(bundled);
