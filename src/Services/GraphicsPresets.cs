@@ -62,7 +62,7 @@ public static class GraphicsPresets
             ["entityDistanceScaling"] = E("0.5", "0.75", "1.0", "1.0"),
             ["menuBackgroundBlurriness"] = E("0", "2", "5", "5"),
             ["renderClouds"] = "\"false\"",
-        }, Heavy: HeavyPacks(p));
+        }, heavy: HeavyPacks(p));
 
         EditProperties(Path.Combine(cfg, "iris.properties"), new()
         {
@@ -113,20 +113,20 @@ public static class GraphicsPresets
 
         // Every preset above Potato gets these physics and texture features; only Potato turns
         // them off.
-        bool HiQ = p != GraphicsPreset.Potato;
+        bool highQuality = p != GraphicsPreset.Potato;
         EditJson(Path.Combine(cfg, "physicsmod", "physics_client_config.json"), new()
         {
             ["maxPhysicsObjects"] = E(200, 1500, 3000, 5000),
             ["blockPhysicsRange"] = E(8.0, 24.0, 40.0, 64.0),
             ["cpuThreads"] = E(1, 1, 2, 2),
-            ["minecraftBlockBreakParticles"] = !HiQ,
-            ["itemPhysics"] = HiQ,
-            ["itemBreakPhysics"] = HiQ,
-            ["capePhysics"] = HiQ,
-            ["leashPhysics"] = HiQ,
-            ["fishingRodPhysics"] = HiQ,
-            ["bannerPhysics"] = HiQ,
-            ["windPhysics"] = HiQ,
+            ["minecraftBlockBreakParticles"] = !highQuality,
+            ["itemPhysics"] = highQuality,
+            ["itemBreakPhysics"] = highQuality,
+            ["capePhysics"] = highQuality,
+            ["leashPhysics"] = highQuality,
+            ["fishingRodPhysics"] = highQuality,
+            ["bannerPhysics"] = highQuality,
+            ["windPhysics"] = highQuality,
             ["sprintingPhysicsParticles"] = E(false, false, true, true),
             ["eatingPhysicsParticles"] = E(false, false, true, true),
             ["serverBlockPhysicsParticles"] = E(false, false, true, true),
@@ -171,10 +171,10 @@ public static class GraphicsPresets
 
         EditJson(Path.Combine(cfg, "entity_texture_features.json"), new()
         {
-            ["enableEmissiveTextures"] = HiQ,
-            ["enableEmissiveBlockEntities"] = HiQ,
-            ["enableBlinking"] = HiQ,
-            ["skinFeaturesEnabled"] = HiQ,
+            ["enableEmissiveTextures"] = highQuality,
+            ["enableEmissiveBlockEntities"] = highQuality,
+            ["enableBlinking"] = highQuality,
+            ["skinFeaturesEnabled"] = highQuality,
         });
 
         // Picks one of four values by preset; any preset beyond Medium gets the High value.
@@ -192,7 +192,7 @@ public static class GraphicsPresets
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    private static void EditOptions(string file, Dictionary<string, string> values, string[] Heavy)
+    private static void EditOptions(string file, Dictionary<string, string> values, string[] heavy)
     {
         if (!File.Exists(file)) return;
         var lines = File.ReadAllLines(file, System.Text.Encoding.UTF8).ToList();
@@ -205,7 +205,7 @@ public static class GraphicsPresets
             // Remove marks the key as handled; keys still left after the loop are appended as new
             // lines.
             if (values.Remove(key, out var v)) lines[i] = key + ":" + v;
-            else if (key == "resourcePacks" && UpdatePacks(lines[i][(colon + 1)..], Heavy) is { } packs)
+            else if (key == "resourcePacks" && UpdatePacks(lines[i][(colon + 1)..], heavy) is { } packs)
                 lines[i] = "resourcePacks:" + packs;
         }
         lines.AddRange(values.Select(kv => kv.Key + ":" + kv.Value));
@@ -218,9 +218,9 @@ public static class GraphicsPresets
     /// Substring match, ignoring case: "Better Leaves" also catches file names such as "Better
     /// Leaves 9.1.zip".
     /// </summary>
-    private static bool IsHeavy(string pack, string[] Heavy) => Heavy.Any(h => pack.Contains(h, StringComparison.OrdinalIgnoreCase));
+    private static bool IsHeavy(string pack, string[] heavy) => heavy.Any(h => pack.Contains(h, StringComparison.OrdinalIgnoreCase));
 
-    private static string? UpdatePacks(string json, string[] Heavy)
+    private static string? UpdatePacks(string json, string[] heavy)
     {
         List<string> packs;
         try { packs = JsonSerializer.Deserialize<List<string>>(json) ?? new(); }
@@ -229,25 +229,25 @@ public static class GraphicsPresets
         List<string> full = packs;
         if (File.Exists(DroppedPacksFile))
         {
-            List<string>? Before;
-            try { Before = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(DroppedPacksFile)); }
-            catch (JsonException) { Before = null; }
+            List<string>? before;
+            try { before = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(DroppedPacksFile)); }
+            catch (JsonException) { before = null; }
             // The saved list is consumed once; it is written again below only if this preset still
             // drops something.
             File.Delete(DroppedPacksFile);
-            if (Before is not null)
+            if (before is not null)
             {
                 // Rebuilds the original order from the saved list: keeps packs still enabled plus
                 // any pack heavy under some preset, so packs dropped earlier come back when a
                 // lighter set of heavy packs applies.
-                full = Before.Where(pk => packs.Contains(pk) || IsHeavy(pk, AllHeavyPacks)).ToList();
+                full = before.Where(pk => packs.Contains(pk) || IsHeavy(pk, AllHeavyPacks)).ToList();
                 // Packs the user enabled after the earlier drop are appended after the restored
                 // ones, keeping each pack once.
                 full.AddRange(packs.Where(pk => !full.Contains(pk)));
             }
         }
 
-        var kept = full.Where(pk => !IsHeavy(pk, Heavy)).ToList();
+        var kept = full.Where(pk => !IsHeavy(pk, heavy)).ToList();
         if (kept.Count != full.Count)
         {
             Directory.CreateDirectory(Paths.StateDir);
