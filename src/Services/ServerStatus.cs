@@ -75,8 +75,8 @@ public static class ServerStatus
         var players = new List<string>();
         if (root.TryGetProperty("players", out JsonElement p))
         {
-            if (p.TryGetProperty("online", out JsonElement o) && o.TryGetInt32(out int o2)) online = o2;
-            if (p.TryGetProperty("max", out JsonElement m) && m.TryGetInt32(out int m2)) max = m2;
+            if (p.TryGetProperty("online", out JsonElement o) && o.TryGetInt32(out int count)) online = count;
+            if (p.TryGetProperty("max", out JsonElement m) && m.TryGetInt32(out int limit)) max = limit;
             if (p.TryGetProperty("sample", out JsonElement s) && s.ValueKind == JsonValueKind.Array)
                 // Sample entries are free-form text; only what looks like a valid player name is kept.
                 foreach (JsonElement e in s.EnumerateArray())
@@ -90,8 +90,8 @@ public static class ServerStatus
         }
 
         // A missing version object or name yields an empty string, never null.
-        string version = root.TryGetProperty("version", out JsonElement v) && v.TryGetProperty("name", out JsonElement n2)
-            ? n2.GetString() ?? "" : "";
+        string version = root.TryGetProperty("version", out JsonElement v) && v.TryGetProperty("name", out JsonElement versionName)
+            ? versionName.GetString() ?? "" : "";
 
         return new ServerInfo(online, max, players, version, ping);
     }
