@@ -169,7 +169,7 @@ public static class Changelog
             throw new InvalidDataException("HTTPS required"); // редирект не на HTTPS → отказ
         }
         // граница <= 1048576: курированный файл равный MaxBytes принимается
-        if (response.Content.Headers.ContentLength is > 1_048_576)
+        if (response.Content.Headers.ContentLength is > MaxBytes)
         {
             throw new InvalidDataException("Changelog too large");
         }

@@ -57,8 +57,7 @@ public sealed class NeoForgeMirror : DelegatingHandler
             sig = await File.ReadAllTextAsync(cache + ".sig", ct);
             Log.Write("NeoForge mirror: using cached signed manifest");
         }
-        if (!Signature.Verify(data, sig,
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEYWLjv0sR7yTLgGCUQA/fQmcvZBBl+Z5Ll7ggaZR+X2wKPek8WxZ0gyw2VqOqJJ4+AGoFDmbJBi45DSR/mj7/rA=="))
+        if (!Signature.Verify(data, sig, Signature.PublicKey))
             throw new InvalidDataException("Не удалось проверить подпись зеркала NeoForge");
         var parsed = JsonSerializer.Deserialize<Manifest>(data, JsonOptions);
         // The signed version must equal the requested one, which stops a validly signed manifest
