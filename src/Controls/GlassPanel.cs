@@ -12,14 +12,14 @@ public class GlassPanel : ContentControl
     public Visual? Backdrop { get; set; }
 
     /// The panel radius; the template draws its corners at a fixed 4.
-    public new double CornerRadius { get; set; } = 4;
+    public double CornerRadius { get; set; } = 4;
 
     /// Kept for callers; the panel draws no blur or magnification.
     public double BlurRadius { get; set; }
     public double Magnification { get; set; } = 1;
 
     /// Kept for callers; the panel draws no tint.
-    public new Brush? Tint { get; set; }
+    public Brush? Tint { get; set; }
 
     public GlassPanel()
     {

@@ -148,7 +148,7 @@ public sealed class SkinPreview : FrameworkElement
         DrawingGroup group = new();
         DrawingContext dc = group.Open();
         void Block(string color, int x, int y, int w, int h) =>
-            dc.DrawRectangle((Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)!), null, new(x, y, w, h));
+            dc.DrawRectangle(new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)!), null, new(x, y, w, h));
         try
         {
             // Skin
