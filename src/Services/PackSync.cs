@@ -70,8 +70,9 @@ public sealed partial class PackSync(HttpClient http)
             }
             byte[] pack = await http.GetByteArrayAsync(url, ct);
             Directory.CreateDirectory(Paths.StateDir);
-            await File.WriteAllBytesAsync(CachedPack + ".tmp", pack, ct);
-            File.Move(CachedPack + ".tmp", CachedPack, overwrite: true);
+            string tmp = CachedPack + ".tmp";
+            await File.WriteAllBytesAsync(tmp, pack, ct);
+            File.Move(tmp, CachedPack, overwrite: true);
             UsedOfflinePack = false;
             return pack;
         }

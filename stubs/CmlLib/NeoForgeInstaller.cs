@@ -19,8 +19,9 @@ public sealed class NeoForgeInstaller(MinecraftLauncher launcher)
         byte[] installer = await launcher.Parameters.HttpClient.GetByteArrayAsync(
             $"https://maven.neoforged.net/releases/net/neoforged/neoforge/{v}/{jar}", options.CancellationToken);
         options.FileProgress?.Report(new(jar, 2, 1));
-        Directory.CreateDirectory(Path.GetDirectoryName(json)!);
-        await File.WriteAllBytesAsync(Path.Combine(Path.GetDirectoryName(json)!, jar), installer, options.CancellationToken);
+        string dir = Path.GetDirectoryName(json)!;
+        Directory.CreateDirectory(dir);
+        await File.WriteAllBytesAsync(Path.Combine(dir, jar), installer, options.CancellationToken);
         await File.WriteAllTextAsync(json, JsonSerializer.Serialize(new { id = name, inheritsFrom = version.MinecraftVersion }),
             options.CancellationToken);
         options.FileProgress?.Report(new(name + ".json", 2, 2));

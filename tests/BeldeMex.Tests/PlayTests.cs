@@ -170,7 +170,7 @@ public class PlayTests
         Assert.Equal(GraphicsPreset.Low, For(16000, 8, "Intel UHD Graphics"));
         Assert.Equal(GraphicsPreset.Medium, For(32000, 8, "NVIDIA GeForce GTX 970"));
         Assert.Equal(GraphicsPreset.High, For(32000, 8, "Intel UHD Graphics", "NVIDIA GeForce RTX 4070"));
-        Assert.Equal((6, "NVIDIA GeForce RTX 4070"), (new HardwareInfo(16300, 8, ["Intel UHD Graphics", "NVIDIA GeForce RTX 4070"]).RecommendedRamGb,
-            new HardwareInfo(16300, 8, ["Intel UHD Graphics", "NVIDIA GeForce RTX 4070"]).MainGpu));
+        var laptop = new HardwareInfo(16300, 8, ["Intel UHD Graphics", "NVIDIA GeForce RTX 4070"]);
+        Assert.Equal((6, "NVIDIA GeForce RTX 4070"), (laptop.RecommendedRamGb, laptop.MainGpu));
     }
 }
